@@ -265,6 +265,7 @@ namespace SamlAuthWB
             else
             {
                 ShowForm(true);
+                ShowWebBrowserAuth(true);
             }
         }
 
