@@ -203,5 +203,20 @@ namespace SamlAuthWB.Tests
             Assert.Contains("RemoteCertificateValidation failed", result.Log);
             Assert.Contains("Ready to show auth window", result.Log);
         }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void DeleteCookiesRemovesTheVisitedHostsCacheEntryOnly(bool deleteCookies)
+        {
+            string cache = Environment.GetEnvironmentVariable("WININET_URL_CACHE");
+            string visited = "Cookie:" + User + "@127.0.0.1/", other = "Cookie:" + User + "@other.example/";
+            File.WriteAllLines(cache, new[] { visited, other });
+            var args = new[] { "--saml-auth-url=" + desktop.HttpUrl + "/remote/saml/start", deleteCookies ? "--saml-auth-delete-cookies" : "" };
+            var result = Run(args);
+            AssertSignedIn(result, desktop.Http);
+            Assert.Contains(visited + "=True", result.Log);
+            Assert.Equal(deleteCookies ? new[] { other } : new[] { visited, other }, File.ReadAllLines(cache));
+        }
     }
 }
