@@ -36,6 +36,7 @@ namespace SamlAuthWB
                 entryPtr = Marshal.ReAllocHGlobal(entryPtr, (IntPtr)size);
             } while (Windows.Api.FindNextUrlCacheEntryW(handle, entryPtr, ref size));
 
+            Windows.Api.FindCloseUrlCache(handle);
             Marshal.FreeHGlobal(entryPtr);
             return cookies.ToArray();
         }

@@ -109,6 +109,15 @@ static int fill_entry(FIND_HANDLE *handle, INTERNET_CACHE_ENTRY_INFOW *entry, ui
     return filled;
 }
 
+int FindCloseUrlCache(FIND_HANDLE *handle)
+{
+    for (int i = 0; i < handle->count; i++)
+        free(handle->names[i]);
+    free(handle->names);
+    free(handle);
+    return 1;
+}
+
 void *FindFirstUrlCacheEntryW(const WCHAR *pattern, INTERNET_CACHE_ENTRY_INFOW *entry, uint32_t *size)
 {
     FIND_HANDLE *handle = calloc(1, sizeof *handle);
@@ -125,10 +134,7 @@ void *FindFirstUrlCacheEntryW(const WCHAR *pattern, INTERNET_CACHE_ENTRY_INFOW *
     free(prefix);
     if (fill_entry(handle, entry, size))
         return handle;
-    for (int i = 0; i < handle->count; i++)
-        free(handle->names[i]);
-    free(handle->names);
-    free(handle);
+    FindCloseUrlCache(handle);
     return NULL;
 }
 

@@ -48,6 +48,9 @@ namespace SamlAuthWB.Windows
         [DllImport("wininet.dll", CharSet = CharSet.Unicode)]
         public static extern bool FindNextUrlCacheEntryW(IntPtr hEnumHandle, IntPtr lpNextCacheEntryInfo, ref uint lpcbCacheEntryInfo);
 
+        [DllImport("wininet.dll")]
+        public static extern bool FindCloseUrlCache(IntPtr hEnumHandle);
+
         [DllImport("wininet.dll", EntryPoint = "DeleteUrlCacheEntryW", CharSet = CharSet.Unicode)]
         public static extern bool DeleteUrlCacheEntry(string lpszUrlName);
 
