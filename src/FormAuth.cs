@@ -406,6 +406,10 @@ namespace SamlAuthWB
                 string value = string.Empty;
                 string RelayState = GetValueOfName(html, "name=\"RelayState\"");
                 string SAMLResponse = GetValueOfName(html, "name=\"SAMLResponse\"");
+                if (SAMLResponse.Length == 0)
+                {
+                    return string.Empty;
+                }
 
                 RelayState = WebUtility.HtmlDecode(RelayState);
                 SAMLResponse = WebUtility.HtmlDecode(SAMLResponse);

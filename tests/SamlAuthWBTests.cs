@@ -204,6 +204,24 @@ namespace SamlAuthWB.Tests
             Assert.Contains("Ready to show auth window", result.Log);
         }
 
+        [Fact]
+        public void PostToFinishPageWithoutSamlResponseIsNoSignIn()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), port = Desktop.FreePort().ToString();
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "index.html"), "<html><body onload=\"document.forms[0].submit()\"><form method=\"post\" action=\"http://127.0.0.1:"
+                + port + "/remote/saml/login\"><input type=\"hidden\" name=\"RelayState\" value=\"state-1\"></form></body></html>");
+            var start = new ProcessStartInfo("python3", "-u -m http.server " + port + " --bind 127.0.0.1 --directory " + folder) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var server = Process.Start(start))
+            {
+                server.StandardOutput.ReadLine();
+                var result = Run(new[] { "--saml-auth-url=http://127.0.0.1:" + port + "/", "--saml-auth-timeout=3" });
+                server.Kill();
+                Assert.Equal(5, result.ExitCode);
+                Assert.DoesNotContain("SAMLResponse=", result.Output);
+            }
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
