@@ -343,6 +343,10 @@ namespace SamlAuthWB
 
                     SAMLResponse = samlResponse;
                     e.Cancel = true;
+                    if (SslPolicyErrors.Length > 0)
+                    {
+                        return; // finished when the user continues past the certificate warning
+                    }
                     WriteResult(SAMLResponse);
                     Log.Write("Program.SAML_AUTH_GET_RESPONSE_SUCCEED SAMLResponse Length:{0}", SAMLResponse.Length);
                     Environment.Exit(Program.SAML_AUTH_GET_RESPONSE_SUCCEED);

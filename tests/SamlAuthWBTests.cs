@@ -205,6 +205,16 @@ namespace SamlAuthWB.Tests
         }
 
         [Fact]
+        public void SignInBehindUntrustedCertificateWaitsForContinue()
+        {
+            var result = Run(new[] { "--saml-auth-url=" + desktop.HttpsUrl + "/remote/saml/start", "--saml-auth-ignore-certificate=0", "--saml-auth-timeout=3" });
+            desktop.Https.StandardOutput.ReadLine();
+            Assert.Equal(5, result.ExitCode);
+            Assert.Equal("", result.Output);
+            Assert.Contains("Ready to show auth window", result.Log);
+        }
+
+        [Fact]
         public void PostToFinishPageWithoutSamlResponseIsNoSignIn()
         {
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), port = Desktop.FreePort().ToString();
