@@ -163,10 +163,10 @@ namespace SamlAuthWB
             string iconBase64 = Convert.ToBase64String(iconBytes);
             string html = Settings.Default.InvalidCertHtml;
             html = html.Replace("{0}", iconBase64);
-            html = html.Replace("{1}", host);
+            html = html.Replace("{1}", WebUtility.HtmlEncode(host));
             html = html.Replace("{2}", SamlAuthContinueUrl);
             html = html.Replace("{3}", TextLineBreak2HtmlLineBreak(SslPolicyErrors));
-            html = html.Replace("{4}", TextLineBreak2HtmlLineBreak(CertificateString));
+            html = html.Replace("{4}", TextLineBreak2HtmlLineBreak(WebUtility.HtmlEncode(CertificateString)));
             webBrowserInvalidCert.DocumentText = html;
         }
 
