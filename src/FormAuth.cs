@@ -489,6 +489,7 @@ namespace SamlAuthWB
                 request.CookieContainer = new CookieContainer();
                 var response = request.GetResponse();
                 var str = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                response.Close();
                 webBrowserAuth.DocumentText = str;
             }
             catch (Exception ex)
