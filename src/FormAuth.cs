@@ -363,14 +363,14 @@ namespace SamlAuthWB
                 return string.Empty;
             }
             startPos += start.Length;
-            int end2 = text.IndexOf(end, startPos);
-            if (end2 == -1)
+            int endPos = text.IndexOf(end, startPos);
+            if (endPos == -1)
             {
                 Log.Write("Can not find {0} in text after start.", end);
                 return string.Empty;
             }
 
-            return text.Substring(startPos, end2 - startPos);
+            return text.Substring(startPos, endPos - startPos);
         }
 
         private string GetValueOfName(string html, string name)
@@ -408,18 +408,18 @@ namespace SamlAuthWB
             {
                 Log.Write("html length: {0}", html.Length);
                 string value = string.Empty;
-                string RelayState = GetValueOfName(html, "name=\"RelayState\"");
-                string SAMLResponse = GetValueOfName(html, "name=\"SAMLResponse\"");
-                if (SAMLResponse.Length == 0)
+                string relayState = GetValueOfName(html, "name=\"RelayState\"");
+                string samlResponse = GetValueOfName(html, "name=\"SAMLResponse\"");
+                if (samlResponse.Length == 0)
                 {
                     return string.Empty;
                 }
 
-                RelayState = WebUtility.HtmlDecode(RelayState);
-                SAMLResponse = WebUtility.HtmlDecode(SAMLResponse);
+                relayState = WebUtility.HtmlDecode(relayState);
+                samlResponse = WebUtility.HtmlDecode(samlResponse);
 
-                value += "SAMLResponse=" + WebUtility.UrlEncode(SAMLResponse) + "&";
-                value += "RelayState=" + WebUtility.UrlEncode(RelayState);
+                value += "SAMLResponse=" + WebUtility.UrlEncode(samlResponse) + "&";
+                value += "RelayState=" + WebUtility.UrlEncode(relayState);
                 Log.Write("response data length: {0}", value.Length);
                 return value;
             }
