@@ -451,7 +451,7 @@ namespace SamlAuthWB
             }
             else
             {
-                this.Left = -(8192);
+                this.Left = -8192;
                 TopMost = false;
             }
         }
@@ -494,8 +494,8 @@ namespace SamlAuthWB
             }
             catch (Exception ex)
             {
-                WriteResult(ex.Message.ToString());
-                Log.Write("Program.SAML_AUTH_GET_RESPONSE_UNKNOWN->{0}", ex.Message.ToString());
+                WriteResult(ex.Message);
+                Log.Write("Program.SAML_AUTH_GET_RESPONSE_UNKNOWN->{0}", ex.Message);
                 Environment.Exit(Program.SAML_AUTH_GET_RESPONSE_UNKNOWN);
             }
         }

@@ -43,7 +43,7 @@ namespace SamlAuthWB
                     }
                     else if (argument.StartsWith("--saml-auth-ignore-certificate="))
                     {
-                        TrustServerCert = int.Parse(argument.Substring("--saml-auth-ignore-certificate=".Length)) == 1 ? true : false;
+                        TrustServerCert = int.Parse(argument.Substring("--saml-auth-ignore-certificate=".Length)) == 1;
                     }
                     else if (argument.StartsWith("--saml-auth-timeout="))
                     {
